@@ -273,7 +273,7 @@ internal sealed class FlipConversionRoute
         : "—";
     [JsonIgnore]
     public string DifferenceText => ExtraOutput is { } extraOutput && UpliftPercent is { } uplift
-        ? $"{extraOutput:+N2;-N2;0} ({uplift:+0.00;-0.00;0.00}%) versus direct"
+        ? $"{extraOutput:+#,##0.00;-#,##0.00;0} ({uplift:+0.00;-0.00;0.00}%) versus direct"
         : CapacityLimited && AnalyzedAmount >= 1
             ? $"Requested {RequestedAmount:N0} · analyzed {AnalyzedAmount:N0} · {CoveragePercent:0.#}% coverage · try ≤ {SuggestedMaxAmount:N0}"
             : "No direct rate available for comparison";
