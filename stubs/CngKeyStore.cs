@@ -26,8 +26,9 @@ internal sealed class CngKey
         if (algorithm != CngAlgorithm.ECDsaP256)
             throw new NotSupportedException($"The key store stand-in makes only {CngAlgorithm.ECDsaP256} keys.");
         var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        Directory.CreateDirectory(Path.GetDirectoryName(PathFor(keyName))!);
-        File.WriteAllBytes(PathFor(keyName), key.ExportPkcs8PrivateKey());
+        var path = PathFor(keyName);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, key.ExportPkcs8PrivateKey());
         return new CngKey(key);
     }
 
