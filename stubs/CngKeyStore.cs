@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 
 namespace PoE2ExpeditionScanner;
 
-internal sealed class CngKey
+internal sealed class CngKey : IDisposable
 {
     private CngKey(ECDsa key) => Key = key;
 
@@ -34,6 +34,8 @@ internal sealed class CngKey
 
     private static string PathFor(string keyName) => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CngKeyStore", keyName + ".p8");
+
+    public void Dispose() => Key.Dispose();
 }
 
 internal sealed class ECDsaCng : ECDsa
@@ -42,7 +44,8 @@ internal sealed class ECDsaCng : ECDsa
 
     public ECDsaCng(CngKey key)
     {
-        _key = key.Key;
+        // Like the real ECDsaCng, it holds its own copy, so the caller may dispose the CngKey.
+        _key = ECDsa.Create(key.Key.ExportParameters(true));
         KeySizeValue = _key.KeySize;
     }
 

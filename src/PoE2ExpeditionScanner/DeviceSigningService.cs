@@ -12,8 +12,9 @@ internal sealed class DeviceSigningService : IDisposable
     {
         // The key persists under a fixed name in the user's software key store, so the same key
         // pair survives restarts. Renaming KeyName creates a new key with a different
-        // PublicKeyBase64. ExportPolicy None keeps the private key unexportable.
-        CngKey key = CngKey.Exists(KeyName, CngProvider.MicrosoftSoftwareKeyStorageProvider)
+        // PublicKeyBase64. ExportPolicy None keeps the private key unexportable. ECDsaCng takes
+        // its own copy of the key handle, so this one is released at the end of the constructor.
+        using CngKey key = CngKey.Exists(KeyName, CngProvider.MicrosoftSoftwareKeyStorageProvider)
             ? CngKey.Open(KeyName, CngProvider.MicrosoftSoftwareKeyStorageProvider)
             : CngKey.Create(CngAlgorithm.ECDsaP256, KeyName, new CngKeyCreationParameters
             {
